@@ -1,0 +1,9 @@
+namespace NorriVik.Core.Player;
+
+public enum PlayMode
+{
+    None,
+    Live,
+    Vod,
+    Archive,
+}
