@@ -913,7 +913,7 @@ public partial class MainWindow : Window
         _playIndex = current == null ? -1 : _playList.FindIndex(c => c.stream_id == current.stream_id);
     }
 
-    public void PlayLive(LiveStream ch, bool fullscreen)
+    public void PlayLive(LiveStream ch, bool goFullscreen = false)
     {
         if (ch == null) return;
         AppState.CurrentChannel = ch;
@@ -934,7 +934,7 @@ public partial class MainWindow : Window
         }
 
         HideStatus();
-        if (fullscreen) EnterPlayerFullscreen();
+        if (goFullscreen) EnterPlayerFullscreen();
         EnsureVideoHandle();
         AppState.Engine.PlayLive(AppState.Client.LiveUrl(ch.stream_id, _liveFormat), _liveFormat, true);
         LoadEpgForBar(ch);

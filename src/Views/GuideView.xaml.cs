@@ -5,6 +5,7 @@ using System.Windows.Threading;
 using NorriVik.Core;
 using NorriVik.Core.Xtream;
 using NorriVik.Core.Epg;
+using NorriVik.Core.Player;
 using static NorriVik.Core.Store;
 using NorriVik.Ui;
 
@@ -55,7 +56,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
     public void AttachVideoSlot()
     {
         var slot = PreviewSlot;
-        bool tile = AppState.Engine.Mode != VideoFit.Fill;
+        bool tile = AppState.Engine.Mode != PlayMode.None;
         MainWindow.Instance.SetVideoSlot(slot, tile);
     }
 
@@ -180,7 +181,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
     {
         var r = SelectedRow;
         if (r is null) return;
-        FavGlyph.Text = r.IsFav ? "" : "";
+        FavGlyph.Text = r.FavGlyph;
         MainWindow.Instance.SetPlaybackList(_rows.Select(x => x.Ch), r.Ch);
         _epgDebounce.Stop();   _epgDebounce.Start();
         _previewDebounce.Stop(); _previewDebounce.Start();
@@ -205,7 +206,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
 
     private void Preview_Click(object sender, MouseButtonEventArgs e)
     {
-        if (AppState.Engine.Mode == VideoFit.Fill) StartPreview();
+        if (AppState.Engine.Mode == PlayMode.None) StartPreview();
         else MainWindow.Instance.EnterPlayerFullscreen();
     }
 
@@ -217,7 +218,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
         var r = SelectedRow; if (r is null) return;
         Store.ToggleFavorite(r.Ch.stream_id);
         r.IsFav = Store.IsFavorite(r.Ch.stream_id);
-        FavGlyph.Text = r.IsFav ? "" : "";
+        FavGlyph.Text = r.FavGlyph;
         MainWindow.Instance.ShowToast(r.IsFav ? "Добавен в любими" : "Премахнат от любими", 2);
     }
 

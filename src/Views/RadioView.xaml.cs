@@ -103,7 +103,7 @@ public partial class RadioView : UserControl, IRefreshable, Ui.IKeyNav
         if (StationList.SelectedItem is not ChannelRow row) return;
         Store.Settings.LastRadioId = row.Ch.stream_id;
         Store.SaveSettings();
-        MainWindow.Instance.PlayLive(row.Ch, isListChange: true);
+        MainWindow.Instance.PlayLive(row.Ch, goFullscreen: true);
     }
 
     public void FocusEnter()

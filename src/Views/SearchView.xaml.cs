@@ -140,7 +140,7 @@ public partial class SearchView : UserControl, IRefreshable
     private void PlayChannel()
     {
         if (ChannelResults.SelectedItem is not ChannelRow row) return;
-        MainWindow.Instance.PlayLive(row.Ch, isListChange: true);
+        MainWindow.Instance.PlayLive(row.Ch, goFullscreen: true);
     }
 
     private void PlayPoster(PosterItem item)
