@@ -15,7 +15,7 @@ public static class WakeStart
     /// <summary>Creates or deletes the task; null on success, else the error text.</summary>
     public static string? Apply(bool enable)
     {
-        if (!enable) return IsRegistered() ? Run("/Delete", "/TN", TaskName, "/F") : null;
+        if (!enable) return Run("/Delete", "/TN", TaskName, "/F");
         var xml = Path.Combine(Path.GetTempPath(), TaskName + ".xml");
         try
         {

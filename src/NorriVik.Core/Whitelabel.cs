@@ -56,7 +56,7 @@ public static class Whitelabel
     /// <summary>The first host that answers HTTP at all, else the first listed, "" when there are none.</summary>
     public static async Task SelectReachableHostAsync()
     {
-        foreach (var host in Hosts.ToList())
+        foreach (var host in Hosts)
         {
             try
             {
