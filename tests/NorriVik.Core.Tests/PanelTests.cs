@@ -63,6 +63,10 @@ public class PanelTests
         await AppState.Epg.RefreshAsync(AppState.Client, channels, force: false);
         Assert.Equal(stamp, Store.Settings.EpgUpdatedMs);
 
+        Panel.SignIn(Panel.User, "wrong");
+        await AppState.Epg.RefreshAsync(AppState.Client, channels, force: true);
+        Assert.True(Store.Settings.EpgUpdatedMs >= stamp);
+
         AppState.Epg.ClearMemory();
         Assert.All(channels, c => Assert.NotNull(AppState.Epg.GetLocal(c)));
         Assert.Equal(list.Select(p => p.Title), AppState.Epg.GetLocal(news)!.Select(p => p.Title));
