@@ -40,8 +40,11 @@ public static class Store
 
     public static void ToggleFavorite(int id)
     {
-        if (!Settings.Favorites.Remove(id)) Settings.Favorites.Add(id);
-        SaveSettings();
+        lock (Gate)
+        {
+            if (!Settings.Favorites.Remove(id)) Settings.Favorites.Add(id);
+            SaveSettings();
+        }
     }
 
     public static ResumeEntry? GetResume(string key) => Settings.Resume.FirstOrDefault(r => r.Key == key);
@@ -50,14 +53,20 @@ public static class Store
     public static void SaveResume(ResumeEntry entry)
     {
         entry.UpdatedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        Settings.Resume.RemoveAll(r => r.Key == entry.Key);
-        Settings.Resume.Insert(0, entry);
-        SaveSettings();
+        lock (Gate)
+        {
+            Settings.Resume.RemoveAll(r => r.Key == entry.Key);
+            Settings.Resume.Insert(0, entry);
+            SaveSettings();
+        }
     }
 
     public static void RemoveResume(string key)
     {
-        if (Settings.Resume.RemoveAll(r => r.Key == key) > 0) SaveSettings();
+        lock (Gate)
+        {
+            if (Settings.Resume.RemoveAll(r => r.Key == key) > 0) SaveSettings();
+        }
     }
 
     private static T Load<T>(string path) where T : new()

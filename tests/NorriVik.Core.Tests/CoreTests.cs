@@ -62,6 +62,10 @@ public class CoreTests
         Assert.Equal((1, "1700000000", "2"), (auth.UserInfo!.auth, auth.UserInfo.exp_date, auth.UserInfo.max_connections));
         Assert.Equal(1700000123, auth.ServerInfo!.timestamp_now);
 
+        var odd = Json.Parse<VodInfo>("{\"info\":{\"genre\":[\"Драма\"],\"duration\":{\"h\":1},\"plot\":\"Сюжет\"}}")!.info!;
+        Assert.Equal((null, null, "Сюжет"), (odd.genre, odd.duration, odd.plot));
+        var ls = Json.Parse<LiveStream>("{\"num\":{\"n\":1},\"stream_id\":8}")!;
+        Assert.Equal((0, 8), (ls.num, ls.stream_id));
         Assert.Null(Json.Parse<AuthResponse>("<html>502</html>"));
     }
 

@@ -31,7 +31,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task Update_download_checks_the_file_resumes_a_part_and_refuses_a_wrong_checksum()
+    public async Task Update_download_checks_the_file_resumes_a_part_and_refuses_a_wrong_or_missing_checksum()
     {
         var updater = new AppUpdater();
         var payload = Publish("99.1.0");
@@ -49,6 +49,10 @@ public class HostTests
         info = (await updater.CheckAsync())!;
         await Assert.ThrowsAsync<InvalidOperationException>(() => updater.DownloadAsync(info));
         Assert.False(File.Exists(Path.Combine(AppUpdater.DownloadDir, "NorriVik_Setup_99.3.0.exe")));
+
+        Publish("99.4.0", size: 1_100_000, sha256: "");
+        info = (await updater.CheckAsync())!;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => updater.DownloadAsync(info));
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public class EpgProgram
     public bool HasArchive { get; set; }
 
     public int DurationMinutes => StopMs <= StartMs ? 0 : (int)((StopMs - StartMs) / 60000);
-    public bool IsPast(long nowMs) => StartMs <= nowMs;
+    public bool IsPast(long nowMs) => StopMs <= nowMs;
     public bool IsLive(long nowMs) => StartMs <= nowMs && nowMs < StopMs;
     public bool IsArchivable(long nowMs) => HasArchive && StartMs <= nowMs;
     public DateTime StartLocal => DateTimeOffset.FromUnixTimeMilliseconds(StartMs).LocalDateTime;

@@ -83,7 +83,7 @@ public class AppUpdater
                 var hash = Convert.ToHexString(SHA256.HashData(fs));
                 return string.Equals(hash, info.sha256.Trim(), StringComparison.OrdinalIgnoreCase);
             }
-            return fi.Length > 1_000_000; // поне > 1 MB
+            return false; // без контролна сума не се стартира
         }
         catch { return false; }
     }

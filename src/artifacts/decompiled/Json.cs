@@ -38,6 +38,7 @@ public class FlexIntConverter : JsonConverter<int>
 		case JsonTokenType.True:
 			return 1;
 		default:
+			r.Skip();
 			return 0;
 		}
 	}
@@ -80,6 +81,7 @@ public class FlexLongConverter : JsonConverter<long>
 		case JsonTokenType.True:
 			return 1L;
 		default:
+			r.Skip();
 			return 0L;
 		}
 	}
@@ -111,6 +113,7 @@ public class FlexStringConverter : JsonConverter<string>
 		case JsonTokenType.False:
 			return "0";
 		default:
+			r.Skip();
 			return null;
 		}
 	}
