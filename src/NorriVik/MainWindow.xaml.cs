@@ -1038,6 +1038,8 @@ public partial class MainWindow : Window
     public void PlayArchive(LiveStream ch, List<EpgProgram> programs, EpgProgram program)
     {
         if (ch == null || program == null) return;
+        AppState.CurrentChannel = ch;
+        LoadEpgForBar(ch);
         _archiveChannel = ch;
         _archivePrograms = programs ?? new List<EpgProgram> { program };
         ArchiveTime.Learn(program);

@@ -133,6 +133,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
                 ? await AppState.AllLiveAsync()
                 : (await AppState.Client.LiveStreamsAsync(cat.category_id))?
                     .GroupBy(c => c.stream_id).Select(g => g.First()).ToList() ?? new();
+            if (_category != cat) return;   // междувременно е избрана друга категория
 
             _rows.Clear();
             foreach (var s in streams) _rows.Add(new ChannelRow(s));
@@ -169,7 +170,7 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
                 if (prog is null || prog.Count == 0) continue;
                 Dispatcher.BeginInvoke(new Action(() => row.ApplyEpg(prog, now)), DispatcherPriority.Background);
             }
-        }, ct);
+        }, ct).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);   // отменено преди старта — не е грешка
     }
 
     // ---------------------------------------------------------
@@ -293,10 +294,12 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
         if (ProgramList.SelectedItem is not ProgramRow pr) return;
         if (pr.IsHeader)
         {
-            // Вместо ден — първото предаване от него нататък.
+            // Вместо ден — първото предаване от него нататък (стъпка нагоре — последното от предния ден).
             var items = ProgramList.ItemsSource as List<ProgramRow>;
             int i = items?.IndexOf(pr) ?? -1;
-            if (items is not null && i >= 0 && i + 1 < items.Count) ProgramList.SelectedIndex = i + 1;
+            bool up = e.RemovedItems.Count > 0 && e.RemovedItems[0] is ProgramRow old && items?.IndexOf(old) == i + 1;
+            if (up && i > 0) ProgramList.SelectedIndex = i - 1;
+            else if (items is not null && i >= 0 && i + 1 < items.Count) ProgramList.SelectedIndex = i + 1;
             return;
         }
         var p = pr.P;

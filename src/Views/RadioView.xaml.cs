@@ -72,6 +72,7 @@ public partial class RadioView : UserControl, IRefreshable, Ui.IKeyNav
             // Допълнение: станции от RADIO* категории често идват само от общия списък
             // на живите канали. Обединяваме двата списъка, без дубликати.
             var all = await AppState.AllLiveAsync();
+            if (CategoryList.SelectedItem != cat) return;   // междувременно е избрана друга категория
             var byId = new Dictionary<int, LiveStream>();
             foreach (var s in perCat) byId[s.stream_id] = s;
             foreach (var s in all.Where(c => c.category_id == cat.category_id))

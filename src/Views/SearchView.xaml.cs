@@ -20,6 +20,7 @@ public partial class SearchView : UserControl, IRefreshable
     private readonly System.Windows.Threading.DispatcherTimer _debounce = new()
         { Interval = TimeSpan.FromMilliseconds(300) };
     private string _mode = "channels"; // channels | movies | series
+    private int _searchRun;                // последното пуснато търсене
 
     public SearchView()
     {
@@ -64,6 +65,7 @@ public partial class SearchView : UserControl, IRefreshable
     private async Task RunSearchAsync()
     {
         var query = (SearchBox.Text ?? "").Trim();
+        int run = ++_searchRun;
         if (query.Length < 2)
         {
             ChannelResults.ItemsSource = null;
@@ -81,6 +83,7 @@ public partial class SearchView : UserControl, IRefreshable
                     var list = (await AppState.AllLiveAsync())
                         .Where(c => (c.name ?? "").Contains(query, StringComparison.CurrentCultureIgnoreCase))
                         .Take(400).ToList();
+                    if (run != _searchRun) return;
                     var rows = list.Select(c => new ChannelRow(c)).ToList();
                     // Само кеширан EPG (без HTTP заявка на ред при набиране на буква)
                     var nowMs = AppState.NowMs();
@@ -95,6 +98,7 @@ public partial class SearchView : UserControl, IRefreshable
                 {
                     CountText.Text = "търсене…";
                     _allMovies ??= await AppState.Client.VodStreamsAsync() ?? new List<VodStream>();
+                    if (run != _searchRun) return;
                     var res = _allMovies.Where(m => (m.name ?? "").Contains(query, StringComparison.CurrentCultureIgnoreCase))
                                 .Take(500)
                                 .Select(m => new PosterItem
@@ -113,6 +117,7 @@ public partial class SearchView : UserControl, IRefreshable
                 {
                     CountText.Text = "търсене…";
                     _allSeries ??= await AppState.Client.SeriesAsync() ?? new List<SeriesItem>();
+                    if (run != _searchRun) return;
                     var res = _allSeries.Where(s => (s.name ?? "").Contains(query, StringComparison.CurrentCultureIgnoreCase))
                                 .Take(500)
                                 .Select(s => new PosterItem

@@ -293,7 +293,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
                 return true;
             }
             case Key.Enter:
-                if (Keyboard.FocusedElement is ButtonBase btn)
+                if (Keyboard.FocusedElement is ButtonBase btn and not CheckBox)
                 {
                     btn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     return true;
@@ -301,6 +301,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
                 if (Keyboard.FocusedElement is CheckBox cb)
                 {
                     cb.IsChecked = cb.IsChecked != true;
+                    cb.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));   // обработчиците записват при Click
                     return true;
                 }
                 return false;
