@@ -21,7 +21,7 @@ namespace NorriVik.Views
         public void FocusEnter()
         {
             _zone = 1;                // default to the posters
-            Grid1.Focus();
+            Posters.Focus();
         }
 
         /// <summary>Returns false when the key was NOT handled, so it falls through
@@ -37,20 +37,20 @@ namespace NorriVik.Views
                     case Key.Up:    KeyNavHelp.Step(CategoryList, -1); return true;
                     case Key.Down:  KeyNavHelp.Step(CategoryList, +1); return true;
                     case Key.Right: case Key.Enter:
-                        _zone = 1; Grid1.Focus(); return true;
+                        _zone = 1; Posters.Focus(); return true;
                     default: return false;       // Left etc -> bubble to menu
                 }
             }
 
             // zone 1: arrow Left crosses into the category column once the
             // selection sits at the start of its row; Escape/Back do the same.
-            if (key == Key.Left && Grid1.AtRowStart)
+            if (key == Key.Left && Posters.AtRowStart)
             { _zone = 0; KeyNavHelp.FocusList(CategoryList); return true; }
 
             if (key == Key.Escape || key == Key.Back)
             { _zone = 0; KeyNavHelp.FocusList(CategoryList); return true; }
 
-            return Grid1.HandleKey(key);
+            return Posters.HandleKey(key);
         }
 
         private Category _category;
@@ -59,14 +59,14 @@ namespace NorriVik.Views
         public MoviesView()
         {
             InitializeComponent();
-            Grid1.SelectionChanged += OnSelected;
-            Grid1.ItemActivated += _ => Play(false);
+            Posters.SelectionChanged += OnSelected;
+            Posters.ItemActivated += _ => Play(false);
             _searchDebounce.Tick += (_, __) => { _searchDebounce.Stop(); Apply(); };
 
             KeyDown += (_, e) =>
             {
                 if (Keyboard.FocusedElement is TextBox) return;
-                if (Grid1.HandleKey(e.Key)) e.Handled = true;
+                if (Posters.HandleKey(e.Key)) e.Handled = true;
             };
 
             Loaded += async (_, __) =>
@@ -161,7 +161,7 @@ namespace NorriVik.Views
                 };
             }).ToList();
 
-            Grid1.SetItems(items);
+            Posters.SetItems(items);
             CountText.Text = $"{items.Count} филма";
         }
 
@@ -198,7 +198,7 @@ namespace NorriVik.Views
             try
             {
                 var info = await AppState.Client.VodInfoAsync(m.stream_id);
-                if (Grid1.Selected != item) return;           // selection changed in the meantime
+                if (Posters.Selected != item) return;           // selection changed in the meantime
                 var block = info?.info;
                 if (block == null) return;
 
@@ -224,7 +224,7 @@ namespace NorriVik.Views
         /// </summary>
         private void Play(bool fromStart)
         {
-            var item = Grid1.Selected;
+            var item = Posters.Selected;
             if (item?.Tag is not VodStream m) return;
 
             var url = AppState.Client.MovieUrl(m.stream_id, m.container_extension);

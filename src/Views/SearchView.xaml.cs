@@ -26,7 +26,7 @@ public partial class SearchView : UserControl, IRefreshable
     {
         InitializeComponent();
         _debounce.Tick += (_, _) => { _debounce.Stop(); _ = RunSearchAsync(); };
-        Grid1.ItemActivated += PlayPoster;
+        Posters.ItemActivated += PlayPoster;
         KeyDown += (_, e) =>
         {
             if (e.Key == System.Windows.Input.Key.Enter && ChannelResults.IsVisible) PlayChannel();
@@ -52,7 +52,7 @@ public partial class SearchView : UserControl, IRefreshable
         ChipSeries.IsChecked = tb == ChipSeries;
         _mode = tb == ChipMovies ? "movies" : tb == ChipSeries ? "series" : "channels";
         ChannelResults.Visibility = _mode == "channels" ? Visibility.Visible : Visibility.Collapsed;
-        Grid1.Visibility = _mode == "channels" ? Visibility.Collapsed : Visibility.Visible;
+        Posters.Visibility = _mode == "channels" ? Visibility.Collapsed : Visibility.Visible;
         _ = RunSearchAsync();
     }
 
@@ -69,7 +69,7 @@ public partial class SearchView : UserControl, IRefreshable
         if (query.Length < 2)
         {
             ChannelResults.ItemsSource = null;
-            Grid1.SetItems(new List<PosterItem>());
+            Posters.SetItems(new List<PosterItem>());
             CountText.Text = "";
             return;
         }
@@ -109,7 +109,7 @@ public partial class SearchView : UserControl, IRefreshable
                                     Key = "movie:" + m.stream_id,
                                     Tag = m,
                                 }).ToList();
-                    Grid1.SetItems(res);
+                    Posters.SetItems(res);
                     CountText.Text = $"{res.Count} филма";
                     break;
                 }
@@ -128,7 +128,7 @@ public partial class SearchView : UserControl, IRefreshable
                                     Key = "series:" + s.series_id,
                                     Tag = s,
                                 }).ToList();
-                    Grid1.SetItems(res);
+                    Posters.SetItems(res);
                     CountText.Text = $"{res.Count} сериала";
                     break;
                 }

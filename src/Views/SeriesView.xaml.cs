@@ -24,8 +24,8 @@ namespace NorriVik.Views
         public SeriesView()
         {
             InitializeComponent();
-            Grid1.SelectionChanged += OnSelected;
-            Grid1.ItemActivated += _ => FocusEpisodes();
+            Posters.SelectionChanged += OnSelected;
+            Posters.ItemActivated += _ => FocusEpisodes();
             Loaded += async (_, __) =>
             {
                 if (!_loaded) { _loaded = true; await LoadCategoriesAsync(); }
@@ -83,7 +83,7 @@ namespace NorriVik.Views
                     Key = "series:" + s.series_id,
                     Tag = s
                 }).ToList();
-                Grid1.SetItems(items);
+                Posters.SetItems(items);
                 CountText.Text = $"{items.Count} сериала";
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace NorriVik.Views
             try
             {
                 var info = await AppState.Client.SeriesInfoAsync(s.series_id);
-                if (Grid1.Selected != item) return;           // selection changed in the meantime
+                if (Posters.Selected != item) return;           // selection changed in the meantime
                 _episodes = (info?.episodes?.Values.SelectMany(e => e) ?? Enumerable.Empty<Episode>())
                     .OrderBy(e => e.season).ThenBy(e => e.episode_num).ToList();
                 ShowEpisodes();
@@ -159,7 +159,7 @@ namespace NorriVik.Views
         public void FocusEnter()
         {
             _zone = 1;                // default to the posters
-            Grid1.Focus();
+            Posters.Focus();
         }
 
         /// <summary>Returns false when the key was NOT handled, so it falls through
@@ -173,7 +173,7 @@ namespace NorriVik.Views
                     case Key.Up:    KeyNavHelp.Step(CategoryList, -1); return true;
                     case Key.Down:  KeyNavHelp.Step(CategoryList, +1); return true;
                     case Key.Right: case Key.Enter:
-                        _zone = 1; Grid1.Focus(); return true;
+                        _zone = 1; Posters.Focus(); return true;
                     default: return false;       // Left etc -> bubble to menu
                 }
             }
@@ -186,20 +186,20 @@ namespace NorriVik.Views
                     case Key.Down:  KeyNavHelp.Step(EpisodeList, +1); return true;
                     case Key.Enter: Play(); return true;
                     case Key.Left: case Key.Escape: case Key.Back:
-                        _zone = 1; Grid1.Focus(); return true;
+                        _zone = 1; Posters.Focus(); return true;
                     default: return false;
                 }
             }
 
             // zone 1: Right past the row's end goes to the episodes, Left at its start
             // (or Escape/Back) to the categories; Enter opens the episodes.
-            if (key == Key.Right && Grid1.AtRowEnd && EpisodeList.Items.Count > 0)
+            if (key == Key.Right && Posters.AtRowEnd && EpisodeList.Items.Count > 0)
             { FocusEpisodes(); return true; }
 
-            if ((key == Key.Left && Grid1.AtRowStart) || key == Key.Escape || key == Key.Back)
+            if ((key == Key.Left && Posters.AtRowStart) || key == Key.Escape || key == Key.Back)
             { _zone = 0; KeyNavHelp.FocusList(CategoryList); return true; }
 
-            return Grid1.HandleKey(key);
+            return Posters.HandleKey(key);
         }
     }
 }

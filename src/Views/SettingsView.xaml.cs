@@ -103,7 +103,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
             {
                 Store.Settings.Decoder = key;
                 Store.SaveSettings();
-                BuildChips2(DecoderChips, Decoders.Select(d => (object)d.Key).ToList(), key);
+                MarkSelectedChip(DecoderChips, Decoders.Select(d => (object)d.Key).ToList(), key);
                 // Декодерът влиза в сила чак след рестарт на приложението.
                 MainWindow.Instance.ShowToast("Рестартирай приложението, за да се смени декодерът", 3);
             }));
@@ -113,7 +113,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
             {
                 Store.Settings.NetworkCachingMs = ms;
                 Store.SaveSettings();
-                BuildChips2(BufferChips, Buffers.Select(b => (object)b.Ms).ToList(), ms);
+                MarkSelectedChip(BufferChips, Buffers.Select(b => (object)b.Ms).ToList(), ms);
             }));
 
         foreach (var (code, name) in SubtitleLanguages)
@@ -121,7 +121,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
             {
                 Store.Settings.SubtitleLanguage = code;
                 Store.SaveSettings();
-                BuildChips2(SubtitleChips, SubtitleLanguages.Select(s => (object)s.Code).ToList(), code);
+                MarkSelectedChip(SubtitleChips, SubtitleLanguages.Select(s => (object)s.Code).ToList(), code);
             }));
 
         foreach (var hex in Accents)
@@ -131,7 +131,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
                 Store.Settings.Accent = hex;
                 Store.SaveSettings();
                 App.ApplyAccent(hex);
-                BuildChips2(AccentChips, Accents.Select(a => (object)a).ToList(), hex);
+                MarkSelectedChip(AccentChips, Accents.Select(a => (object)a).ToList(), hex);
             });
             chip.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
             AccentChips.Children.Add(chip);
@@ -145,7 +145,7 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
         return b;
     }
 
-    static void BuildChips2(Panel panel, List<object> keys, object selected)
+    static void MarkSelectedChip(Panel panel, List<object> keys, object selected)
     {
         for (int i = 0; i < panel.Children.Count && i < keys.Count; i++)
             if (panel.Children[i] is ToggleButton b)

@@ -158,10 +158,10 @@ public class AppUpdater
     /// </summary>
     public static void InstallAndRestart(string setupPath)
     {
-        var exeDir = Environment.ProcessPath ?? "";
+        var exePath = Environment.ProcessPath ?? "";
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // при CURRENTUSER и без права автоматично ще даде грешка, затова съобразяваме
-        var dirParam = exeDir.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? "/CURRENTUSER" : "/ALLUSERS";
+        var dirParam = exePath.StartsWith(home, StringComparison.OrdinalIgnoreCase) ? "/CURRENTUSER" : "/ALLUSERS";
         var inno = $"/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS /RESTARTAPP {dirParam}";
 
         // cmd чака всички NorriVik.exe да излязат, после пуска

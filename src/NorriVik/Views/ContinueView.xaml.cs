@@ -13,8 +13,8 @@ namespace NorriVik.Views
         public ContinueView()
         {
             InitializeComponent();
-            Grid1.ItemActivated += _ => Play();
-            KeyDown += (_, e) => { if (Grid1.HandleKey(e.Key)) e.Handled = true; };
+            Posters.ItemActivated += _ => Play();
+            KeyDown += (_, e) => { if (Posters.HandleKey(e.Key)) e.Handled = true; };
         }
 
         public void OnShown()
@@ -25,7 +25,7 @@ namespace NorriVik.Views
                 Subtitle = MainWindow.FmtTime(r.PositionMs) + " / " + MainWindow.FmtTime(r.DurationMs),
                 Key = r.Key
             }).ToList();
-            Grid1.SetItems(items);
+            Posters.SetItems(items);
             Focus();
         }
 
@@ -33,25 +33,25 @@ namespace NorriVik.Views
 
         private void Play()
         {
-            if (!(Grid1.Selected?.Tag is ResumeEntry r)) return;
+            if (!(Posters.Selected?.Tag is ResumeEntry r)) return;
             MainWindow.Instance.ClearVodQueue();
             MainWindow.Instance.PlayVod(r.Url, r.Title, r.Poster, r.Key, r.PositionMs);
         }
 
         private void BtnRemove_Click(object sender, RoutedEventArgs e)
         {
-            if (!(Grid1.Selected?.Tag is ResumeEntry r)) return;
+            if (!(Posters.Selected?.Tag is ResumeEntry r)) return;
             Store.RemoveResume(r.Key);
             OnShown();
         }
 
-        public void FocusEnter() => Grid1.Focus();
+        public void FocusEnter() => Posters.Focus();
 
         public bool HandleKey(Key key)
         {
-            if (key == Key.Left && Grid1.AtRowStart) return false;
+            if (key == Key.Left && Posters.AtRowStart) return false;
             if (key == Key.Escape || key == Key.Back) return false;
-            return Grid1.HandleKey(key);
+            return Posters.HandleKey(key);
         }
     }
 }

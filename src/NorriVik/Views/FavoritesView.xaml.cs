@@ -30,12 +30,12 @@ namespace NorriVik.Views
                                                     .Where(c => c != null).ToList();
                 _rows.Clear();
                 foreach (var ch in chans) _rows.Add(new ChannelRow(ch));
-                List.ItemsSource = null;
-                List.ItemsSource = _rows;
+                ChannelList.ItemsSource = null;
+                ChannelList.ItemsSource = _rows;
                 CountText.Text = _rows.Count == 0 ? "" : $"{_rows.Count} канала";
                 EmptyText.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 MainWindow.Instance.SetPlaybackList(chans, AppState.CurrentChannel);
-                if (_rows.Count > 0) List.SelectedIndex = 0;
+                if (_rows.Count > 0) ChannelList.SelectedIndex = 0;
                 var now = AppState.NowMs();
                 foreach (ChannelRow row in _rows)
                 {
@@ -46,22 +46,22 @@ namespace NorriVik.Views
             catch (Exception ex) { MainWindow.Instance.ShowToast("Грешка: " + ex.Message, 3); }
         }
 
-        private void List_DoubleClick(object sender, MouseButtonEventArgs e) => Play();
+        private void ChannelList_DoubleClick(object sender, MouseButtonEventArgs e) => Play();
 
         private void Play()
         {
-            if (!(List.SelectedItem is ChannelRow row)) return;
+            if (!(ChannelList.SelectedItem is ChannelRow row)) return;
             MainWindow.Instance.PlayLive(row.Ch, true);
         }
 
-        public void FocusEnter() => KeyNavHelp.FocusList(List);
+        public void FocusEnter() => KeyNavHelp.FocusList(ChannelList);
 
         public bool HandleKey(Key key)
         {
             switch (key)
             {
-                case Key.Up: KeyNavHelp.Step(List, -1); return true;
-                case Key.Down: KeyNavHelp.Step(List, 1); return true;
+                case Key.Up: KeyNavHelp.Step(ChannelList, -1); return true;
+                case Key.Down: KeyNavHelp.Step(ChannelList, 1); return true;
                 case Key.Enter: Play(); return true;
             }
             return false;
