@@ -36,7 +36,7 @@ public static class AppState
 		ArchiveTime.LearnFromServer(auth!.ServerInfo!.time_now, serverNow, auth.ServerInfo.timezone);
 	}
 
-	public static async Task<List<LiveStream>> AllLiveAsync(bool force = false, CancellationToken ct = default(CancellationToken))
+	public static async Task<List<LiveStream>> AllLiveAsync(bool force = false, CancellationToken ct = default)
 	{
 		if (!force && _allLive != null)
 		{

@@ -14,7 +14,7 @@ public static class ArchiveTime
 
 	private static TimeZoneInfo? _serverZone;
 
-	private static readonly string[] NaiveFormats = new string[4] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd'T'HH:mm" };
+	private static readonly string[] NaiveFormats = new string[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd'T'HH:mm" };
 
 	public static void LearnFromServer(string? timeNow, long timestampNow, string? timezone = null)
 	{
@@ -49,8 +49,7 @@ public static class ArchiveTime
 		DateTime serverLocal;
 		if (!DateTime.TryParseExact((timeNow ?? "").Trim(), NaiveFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out serverLocal))
 		{
-			string zoneName = (timezone ?? "").Trim();
-			if (zoneName.Equals("UTC", StringComparison.OrdinalIgnoreCase) || zoneName.Equals("GMT", StringComparison.OrdinalIgnoreCase))
+			if (zone.Equals("UTC", StringComparison.OrdinalIgnoreCase) || zone.Equals("GMT", StringComparison.OrdinalIgnoreCase))
 			{
 				serverLocal = DateTimeOffset.FromUnixTimeSeconds(timestampNow).UtcDateTime;
 			}
@@ -58,7 +57,7 @@ public static class ArchiveTime
 			{
 				try
 				{
-					TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(zoneName);
+					TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(zone);
 					serverLocal = TimeZoneInfo.ConvertTimeFromUtc(DateTimeOffset.FromUnixTimeSeconds(timestampNow).UtcDateTime, timeZone);
 				}
 				catch
@@ -85,7 +84,7 @@ public static class ArchiveTime
 			return;
 		}
 		DateTime literal = EpgProgram.ParseLiteral(p.StartRaw);
-		if (!(literal == DateTime.MinValue))
+		if (literal != DateTime.MinValue)
 		{
 			TimeSpan diff = literal - p.StartLocal;
 			TimeSpan rounded = TimeSpan.FromMinutes(Math.Round(diff.TotalMinutes / 15.0) * 15.0);

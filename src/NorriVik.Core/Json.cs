@@ -144,7 +144,7 @@ public static class Json
 	{
 		if (string.IsNullOrWhiteSpace(json))
 		{
-			return default(T);
+			return default;
 		}
 		try
 		{
@@ -152,7 +152,7 @@ public static class Json
 		}
 		catch
 		{
-			return default(T);
+			return default;
 		}
 	}
 

@@ -30,7 +30,7 @@ public class ResumeEntry
 			{
 				return 0.0;
 			}
-			return Math.Clamp((double)PositionMs / (double)DurationMs, 0.0, 1.0);
+			return Math.Clamp((double)PositionMs / DurationMs, 0.0, 1.0);
 		}
 	}
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
     readonly Random _radioRnd = new();
     readonly List<System.Windows.Shapes.Rectangle> _radioBarList = new();
 
-    readonly NorriVik.Core.Update.AppUpdater _updater = new();
+    readonly AppUpdater _updater = new();
     readonly System.Windows.Threading.DispatcherTimer _updateTimer =
         new() { Interval = TimeSpan.FromHours(4) };
 
@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         (view as IRefreshable)?.OnShown();
         if (key != "live") SetVideoSlot(null, show: false);
         Keyboard.Focus(view);
-        (view as NorriVik.Ui.IKeyNav)?.FocusEnter();
+        (view as IKeyNav)?.FocusEnter();
         PaintRail();
     }
 
@@ -646,11 +646,9 @@ public partial class MainWindow : Window
     {
         if (!_playerFullscreen) return;
         var eng = AppState.Engine;
-        {
-            eng.Volume += e.Delta > 0 ? 5 : -5;
-            ShowToast($"Звук: {eng.Volume}%", 1);
-            e.Handled = true;
-        }
+        eng.Volume += e.Delta > 0 ? 5 : -5;
+        ShowToast($"Звук: {eng.Volume}%", 1);
+        e.Handled = true;
     }
 
     void OnAnyKeyDown(object sender, KeyEventArgs e)
@@ -804,7 +802,7 @@ public partial class MainWindow : Window
         if (!_railFocused) return;
         _railFocused = false;
         PaintRail();
-        (SectionHost.Content as NorriVik.Ui.IKeyNav)?.FocusEnter();
+        (SectionHost.Content as IKeyNav)?.FocusEnter();
     }
 
     bool ShellKeys(Key key)
@@ -823,7 +821,7 @@ public partial class MainWindow : Window
                 case Key.Enter:
                     _railFocused = false;
                     GoSection(keys[_railIndex]);
-                    (SectionHost.Content as NorriVik.Ui.IKeyNav)?.FocusEnter();
+                    (SectionHost.Content as IKeyNav)?.FocusEnter();
                     PaintRail();
                     return true;
                 case Key.Back:
@@ -836,7 +834,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        if (SectionHost.Content is NorriVik.Ui.IKeyNav keyNav && keyNav.HandleKey(key)) return true;
+        if (SectionHost.Content is IKeyNav keyNav && keyNav.HandleKey(key)) return true;
 
         if (key == Key.Left || key == Key.Escape || key == Key.Back) { FocusRail(); return true; }
         return false;
@@ -1103,8 +1101,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            System.IO.File.AppendAllText(
-                System.IO.Path.Combine(Store.Dir, "archive.log"),
+            File.AppendAllText(
+                Path.Combine(Store.Dir, "archive.log"),
                 $"{DateTime.Now:HH:mm:ss} {line}\n");
         }
         catch { }
@@ -1606,8 +1604,8 @@ public partial class MainWindow : Window
             ShowToast("Обновяването не успя: " + ex.Message, manual ? 6 : 4);
             try
             {
-                System.IO.File.AppendAllText(
-                    System.IO.Path.Combine(Store.Dir, "update.log"),
+                File.AppendAllText(
+                    Path.Combine(Store.Dir, "update.log"),
                     $"{DateTime.Now:HH:mm:ss} {ex.GetType().Name}: {ex.Message}\n{ex}\n\n");
             }
             catch { }

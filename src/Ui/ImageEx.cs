@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using NorriVik.Core;
 
 namespace NorriVik.Ui;
 
@@ -175,15 +176,16 @@ public static class ImageEx
 
 	static ImageEx()
 	{
-		HttpClient httpClient = new HttpClient(new HttpClientHandler
+		Http = new HttpClient(new HttpClientHandler
 		{
 			AllowAutoRedirect = true
-		});
-		httpClient.Timeout = TimeSpan.FromSeconds(15.0);
-		Http = httpClient;
+		})
+		{
+			Timeout = TimeSpan.FromSeconds(15.0)
+		};
 		Mem = new ConcurrentDictionary<string, BitmapImage>();
 		Throttle = new SemaphoreSlim(6, 6);
-		CacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorriVik", "images");
+		CacheDir = Path.Combine(Store.Dir, "images");
 		UrlProperty = DependencyProperty.RegisterAttached("Url", typeof(string), typeof(ImageEx), new PropertyMetadata(null, OnUrlChanged));
 		DecodeWidthProperty = DependencyProperty.RegisterAttached("DecodeWidth", typeof(int), typeof(ImageEx), new PropertyMetadata(0));
 	}

@@ -62,8 +62,7 @@ public class OverlayWindow : Window
 				return;
 			}
 			Point screenPoint = _clientRoot.PointToScreen(new Point(0.0, 0.0));
-			Matrix transformFromDevice = presentationSource.CompositionTarget.TransformFromDevice;
-			Point dipPoint = transformFromDevice.Transform(screenPoint);
+			Point dipPoint = presentationSource.CompositionTarget.TransformFromDevice.Transform(screenPoint);
 			base.Left = dipPoint.X;
 			base.Top = dipPoint.Y;
 			base.Width = _clientRoot.ActualWidth;

@@ -73,8 +73,7 @@ public class ChannelRow : Notifier
         if (_epg == null || _epg.Count == 0) return;
         var (now, _) = EpgStore.PickNowNext(_epg, nowMs);
         if (now == null) { Progress = 0; return; }
-        var newTitle = now.Title;
-        if (newTitle != NowTitle) { ApplyEpg(_epg, nowMs); return; }
+        if (now.Title != NowTitle) { ApplyEpg(_epg, nowMs); return; }
         Progress = now.Progress(nowMs);
     }
     public string NextTitle

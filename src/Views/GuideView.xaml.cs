@@ -11,7 +11,7 @@ using NorriVik.Ui;
 
 namespace NorriVik.Views;
 
-public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
+public partial class GuideView : UserControl, IRefreshable, IKeyNav
 {
     private int _zone = 1;          // 0 категории · 1 канали · 2 програма
     private Category _category;
@@ -55,9 +55,8 @@ public partial class GuideView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
 
     public void AttachVideoSlot()
     {
-        var slot = PreviewSlot;
         bool tile = AppState.Engine.Mode != PlayMode.None;
-        MainWindow.Instance.SetVideoSlot(slot, tile);
+        MainWindow.Instance.SetVideoSlot(PreviewSlot, tile);
     }
 
     private void UpdateClock()

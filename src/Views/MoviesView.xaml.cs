@@ -12,7 +12,7 @@ using NorriVik.Ui;
 
 namespace NorriVik.Views
 {
-    public partial class MoviesView : UserControl, IRefreshable, NorriVik.Ui.IKeyNav
+    public partial class MoviesView : UserControl, IRefreshable, IKeyNav
     {
         // --- D-pad navigation -------------------------------------------
         // Two zones: 0 = category list (left), 1 = poster grid (right).

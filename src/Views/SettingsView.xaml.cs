@@ -242,8 +242,8 @@ public partial class SettingsView : UserControl, IRefreshable, Ui.IKeyNav
         try
         {
             var channels = await AppState.AllLiveAsync();
-            await System.Threading.Tasks.Task.Run(() =>
-                AppState.Epg.RefreshAsync(AppState.Client!, channels, force: true));
+            await Task.Run(() =>
+                AppState.Epg.RefreshAsync(AppState.Client, channels, force: true));
             Refresh();
             MainWindow.Instance.ShowToast("Програмата е обновена", 3);
         }

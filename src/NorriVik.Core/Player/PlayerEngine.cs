@@ -46,7 +46,7 @@ public class PlayerEngine : IDisposable
         };
         // Verbose VLC diagnostics on demand (NORRIVIK_VLCLOG=1 or a vlclog.on file in the data folder).
         bool vlcLog = Environment.GetEnvironmentVariable("NORRIVIK_VLCLOG") == "1"
-                      || File.Exists(System.IO.Path.Combine(Store.Dir, "vlclog.on"));
+                      || File.Exists(Path.Combine(Store.Dir, "vlclog.on"));
         if (vlcLog)
             opts.Remove("--quiet");
         // Preferred subtitle language; an empty string passes nothing. EnforceSubtitleLanguage() below
@@ -63,7 +63,7 @@ public class PlayerEngine : IDisposable
         if (vlcLog)
         {
             // Append the native LibVLC log to vlc.log in the data folder.
-            string logPath = System.IO.Path.Combine(Store.Dir, "vlc.log");
+            string logPath = Path.Combine(Store.Dir, "vlc.log");
             try { File.WriteAllText(logPath, ""); } catch { }
             object gate = new();
             LibVlc.Log += (_, e) =>
@@ -73,7 +73,7 @@ public class PlayerEngine : IDisposable
             };
         }
         Player = new MediaPlayer(LibVlc) { EnableHardwareDecoding = Store.Settings.Decoder != "software" };
-        Player.Volume = (int)Math.Clamp(Store.Settings.Volume, 0, 100);
+        Player.Volume = Math.Clamp(Store.Settings.Volume, 0, 100);
 
         Player.Playing += (_, __) => { _liveRetries = 0; Playing?.Invoke(); };
         Player.Buffering += (_, __) => Buffering?.Invoke();

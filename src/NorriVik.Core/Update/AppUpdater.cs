@@ -16,7 +16,7 @@ public class AppUpdater
 {
     /// <summary>Базов адрес на сайта за ъпдейти.</summary>
     public const string UpdateHost = "https://updates.example/app";
-    public const string DefaultVersionUrl = "https://updates.example/app/norrivik_win.json";
+    public const string DefaultVersionUrl = UpdateHost + "/norrivik_win.json";
     /// <summary>Адрес на версията: override от update_url.txt в папката с данни
     /// или адресът по подразбиране.</summary>
     public static string VersionUrl
